@@ -1,6 +1,7 @@
 using System;
 using System.ServiceModel;
 using System.Net.Security;
+using System.Threading;
 
 using Velneto.RISr2.Lib;
 using Velneto.RISr2.Lib.LogWriter;
@@ -31,10 +32,10 @@ namespace RisExternalCommunication {
             long retVal = -1;
 
             IRisExternalCommunicationCallback ris = OperationContext.Current.GetCallbackChannel<IRisExternalCommunicationCallback>();
+            IRisExternalCommunicationCallback saved = this.ris;
             // The slot is cleared only when the caller's own callback is the one stored. A client
             // that was already replaced gets -1 and leaves the newer client connected.
-            if (null != this.ris && this.ris.Equals(ris)) {
-                this.ris = null;
+            if (null != saved && saved.Equals(ris) && saved == Interlocked.CompareExchange(ref this.ris, null, saved)) {
                 retVal = 0;
             }
 
@@ -71,7 +72,8 @@ namespace RisExternalCommunication {
         public object SendRisAction(ref RisExternalMessage msg) { 
             try {
                 object retVal;
-                if (IsConnected()) {
+                IRisExternalCommunicationCallback ris = this.ris;
+                if (IsConnected(ris)) {
                     LogManager.Debug("RisPacsIntegration", "SendRisAction called with message: " + msg);
                     retVal = ris.DoRisAction(ref msg);
                     LogManager.Debug("RisPacsIntegration", "SendRisAction retVal = " + (retVal == null ? "null" : retVal.ToString()));
@@ -99,7 +101,7 @@ namespace RisExternalCommunication {
 
         }
 
-        private bool IsConnected() {
+        private bool IsConnected(IRisExternalCommunicationCallback ris) {
             // The callback proxy is cast to ICommunicationObject to read its channel state. A
             // stored proxy whose channel has faulted or closed counts as not connected, even
             // though the reference is still held.
